@@ -288,6 +288,14 @@ namespace DLogger
 					try
 					{
 						file.Flush();
+
+						// Recovery is reported once, on the first flush that succeeds after a failure;
+						// a write into the 4,096-byte buffer succeeds even while the disk fails.
+						if (writeFailure != null)
+						{
+							Report(FilePath + ": writing works again (failed before: " + writeFailure + ")");
+							writeFailure = null;
+						}
 					}
 					catch (Exception ex)
 					{
@@ -345,13 +353,6 @@ namespace DLogger
 			try
 			{
 				file.Write(record, 0, record.Length);
-
-				// Recovery is reported once, on the first write that succeeds after a failure.
-				if (writeFailure != null)
-				{
-					Report(FilePath + ": writing works again (failed before: " + writeFailure + ")");
-					writeFailure = null;
-				}
 			}
 			catch (Exception ex)
 			{
