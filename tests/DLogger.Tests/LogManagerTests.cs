@@ -170,16 +170,34 @@ namespace DLogger.Tests
 		{
 			string otherPath = Path.Combine(started.Folder + "-other", "other.log");
 			var other = new LogFileWriter(otherPath);
+
+			// The other writer's thread is held in ReportProblem after a pass that reports a drop,
+			// so only the crash can write what is queued after that.
+			var logManagers = LogFileWriter.ReportProblem;
+			var held = new ManualResetEventSlim();
+			var release = new ManualResetEventSlim();
+			LogFileWriter.ReportProblem = (writer, text) =>
+			{
+				held.Set();
+				release.Wait();
+			};
+			other.Write(new byte[52428801]);
+			other.WriteLine("first");
+			held.Wait();
 			other.WriteLine("queued in the other file");
 			log.Info("before the crash");
 
 			log.Crash("crashed", Thrown("crash problem"));
 
 			var lines = started.ReadLines();
+			string otherText = StartedLog.ReadShared(otherPath);
+			release.Set();
+			LogFileWriter.ReportProblem = logManagers;
+			other.Close();
+
 			int crash = Array.FindIndex(lines, l => Regex.IsMatch(l, "^" + Time + " CRASH   crashed -> System.InvalidOperationException: crash problem\n   at .*Thrown"));
 			Assert.True(crash > Array.FindIndex(lines, l => l.EndsWith(" before the crash")));
-			Assert.Equal("queued in the other file\r\n", StartedLog.ReadShared(otherPath));
-			other.Close();
+			Assert.Equal("first\r\nqueued in the other file\r\n", otherText);
 		}
 
 		[Fact]
