@@ -61,6 +61,11 @@ namespace DLogger.Tests
 		}
 	}
 
+	/// <summary>
+	/// LogManager's jobs, through the one started instance: the file and its
+	/// lines, early lines, a failed Start, repeats, counters, the crash log and
+	/// other files' problems.
+	/// </summary>
 	public class LogManagerTests : IClassFixture<StartedLog>
 	{
 		private const string Time = @"\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}[+-]\d\d:\d\d";
