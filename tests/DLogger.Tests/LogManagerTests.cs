@@ -106,7 +106,7 @@ namespace DLogger.Tests
 			Assert.Contains(lines, l => Regex.IsMatch(l, "^" + Time + " INFO    info line -> InvalidOperationException: info problem$"));
 			Assert.Contains(lines, l => Regex.IsMatch(l, "^" + Time + " WARNING warning line -> InvalidOperationException: warning problem$"));
 			Assert.Contains(lines, l => Regex.IsMatch(l, "^" + Time + " ERROR   error line$"));
-			// The whole exception: its stack trace follows on lines of its own.
+			// The whole exception: its stack trace follows in the same record, after a newline.
 			Assert.Contains(lines, l => Regex.IsMatch(l, "^" + Time + " ERROR   error with exception -> System.InvalidOperationException: error problem\n   at .*Thrown"));
 		}
 
