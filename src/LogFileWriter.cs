@@ -118,8 +118,11 @@ namespace DLogger
 		{
 			FilePath = filePath;
 			// Creates the folder before opening, since FileStream does not create missing folders;
-			// an existing folder is left as it is.
-			Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+			// an existing folder is left as it is, and a bare file name (no folder) opens in the
+			// current one.
+			string folder = Path.GetDirectoryName(filePath);
+			if (!string.IsNullOrEmpty(folder))
+				Directory.CreateDirectory(folder);
 
 			// Append creates the file if it is missing and starts at its end; FileShare.Read lets
 			// other programs read the log while it is open, but not write to it.

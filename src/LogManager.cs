@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace DLogger
 {
@@ -157,8 +158,10 @@ namespace DLogger
 		/// </summary>
 		public static LogManager GetLogger()
 		{
+			// CompareExchange keeps the first instance when two threads ask at once, so no lines
+			// or Start go to one that is thrown away.
 			if (_logger == null)
-				_logger = new LogManager();
+				Interlocked.CompareExchange(ref _logger, new LogManager(), null);
 
 			return _logger;
 		}
@@ -222,7 +225,7 @@ namespace DLogger
 			var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fffzzz} {1,-7} {2}{3}",
 				DateTime.Now, "CRASH", message, e == null ? "" : string.Format(" -> {0}", e));
 
-			_errorCount++;
+			Interlocked.Increment(ref _errorCount);
 
 			// With no file, because Start was never called or failed, the crash line is lost and
 			// the early lines stay in memory.
@@ -236,21 +239,21 @@ namespace DLogger
 		public void Error(string message) { Error(message, null); }
 		public void Error(string message, Exception e)
 		{
-			_errorCount++;
+			Interlocked.Increment(ref _errorCount);
 			AppendLog("ERROR", message, e, true);
 		}
 
 		public void Info(string message) { Info(message, null); }
 		public void Info(string message, Exception e)
 		{
-			_infoCount++;
+			Interlocked.Increment(ref _infoCount);
 			AppendLog("INFO", message, e, false);
 		}
 
 		public void Warning(string message) { Warning(message, null); }
 		public void Warning(string message, Exception e)
 		{
-			_warningCount++;
+			Interlocked.Increment(ref _warningCount);
 			AppendLog("WARNING", message, e, false);
 		}
 
