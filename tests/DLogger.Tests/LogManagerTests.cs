@@ -178,7 +178,7 @@ namespace DLogger.Tests
 
 			// The other writer's thread is held in ReportProblem after a pass that reports a drop,
 			// so only the crash can write what is queued after that.
-			var logManagers = LogFileWriter.ReportProblem;
+			var logManagerHandler = LogFileWriter.ReportProblem;
 			var held = new ManualResetEventSlim();
 			var release = new ManualResetEventSlim();
 			LogFileWriter.ReportProblem = (writer, text) =>
@@ -197,7 +197,7 @@ namespace DLogger.Tests
 			var lines = started.ReadLines();
 			string otherText = StartedLog.ReadShared(otherPath);
 			release.Set();
-			LogFileWriter.ReportProblem = logManagers;
+			LogFileWriter.ReportProblem = logManagerHandler;
 			other.Close();
 
 			int crash = Array.FindIndex(lines, l => Regex.IsMatch(l, "^" + Time + " CRASH   crashed -> System.InvalidOperationException: crash problem\n   at .*Thrown"));
